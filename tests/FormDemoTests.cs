@@ -29,5 +29,21 @@ namespace NHibernateBasics.Tests
                     Assert.False(Find(form, name).Enabled, name);
             }
         }
+
+        [Fact]
+        public void ConfigureBuildsSessionAndCanBeRepeated()
+        {
+            using (FormDemo form = new FormDemo())
+            {
+                form.Show();
+                for (int i = 0; i < 2; i++)
+                {
+                    ((Button)Find(form, "myButtonConfigure")).PerformClick();
+
+                    Assert.Equal("Configuration over...", Find(form, "myLabelStatus").Text);
+                    Assert.True(Find(form, "myButtonClearDB").Enabled);
+                }
+            }
+        }
     }
 }

@@ -1,0 +1,1 @@
+CREATE TABLE Employee (ID int IDENTITY PRIMARY KEY, Name nvarchar(50));
