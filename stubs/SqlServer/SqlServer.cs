@@ -188,15 +188,10 @@ namespace SqlServer
                     object value = null;
                     if (m[p] == 0x26)
                     {
+                        // INTN: its maximum length, then the value's length, 0 for null
                         int length = m[p + 2];
-                        if (length == 8)
-                            value = BitConverter.ToInt64(m, p + 3);
-                        else if (length == 4)
-                            value = BitConverter.ToInt32(m, p + 3);
-                        else if (length == 2)
-                            value = BitConverter.ToInt16(m, p + 3);
-                        else if (length == 1)
-                            value = m[p + 3];
+                        if (length > 0)
+                            value = length == 8 ? BitConverter.ToInt64(m, p + 3) : BitConverter.ToInt32(m, p + 3);
                         p += 3 + length;
                     }
                     else
