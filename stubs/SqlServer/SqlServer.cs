@@ -90,8 +90,12 @@ namespace SqlServer
                         else if (type == 0x10)
                             Login();
                         else if (type == 0x01)
-                            Execute(Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, 0),
-                                message.Length - BitConverter.ToInt32(message, 0)), new KeyValuePair<string, object>[0], 0xFD);
+                        {
+                            // A SQL batch: its text follows ALL_HEADERS.
+                            int start = BitConverter.ToInt32(message, 0);
+                            Execute(Encoding.Unicode.GetString(message, start, message.Length - start),
+                                new KeyValuePair<string, object>[0], 0xFD);
+                        }
                         else if (type == 0x03)
                             Rpc(message);
                         else if (type == 0x0E)
