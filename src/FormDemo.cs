@@ -225,11 +225,11 @@ namespace NHibernateBasics
                 mySession.Transaction.Commit();
             }
 
-            myLabelStatus.Text = "Employee 'Jack' deleted...";
             myButtonDisplay.Enabled = true;
             // Clears the step buttons after the delete. Display stays enabled, so only the
             // remaining rows can be shown next.
             ReInitialize();
+            myLabelStatus.Text = "Employee 'Jack' deleted...";
         }
         
         /// <summary>
@@ -284,11 +284,14 @@ namespace NHibernateBasics
                 components.Dispose();
     
                 // The shared session is closed before its factory, because the session depends on
-                // the factory.
-                mySession.Close();
-                mySession.Dispose();
-                mySessionFactory.Close();
-                mySessionFactory.Dispose();
+                // the factory. Both exist only once Configure has run.
+                if (mySession != null)
+                {
+                    mySession.Close();
+                    mySession.Dispose();
+                    mySessionFactory.Close();
+                    mySessionFactory.Dispose();
+                }
             }
             base.Dispose(disposing);
         }
@@ -298,6 +301,7 @@ namespace NHibernateBasics
         /// </summary>
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
             this.myButtonConfigure = new System.Windows.Forms.Button();
             this.myButtonClearDB = new System.Windows.Forms.Button();
             this.myButtonInsertData = new System.Windows.Forms.Button();

@@ -92,6 +92,7 @@ namespace NHibernateBasics.Tests
         [Fact]
         public void ConfigureBuildsSessionAndCanBeRepeated()
         {
+            ISessionFactory factory;
             using (FormDemo form = Show())
             {
                 for (int i = 0; i < 2; i++)
@@ -101,7 +102,12 @@ namespace NHibernateBasics.Tests
                     Assert.Equal("Configuration over...", Find(form, "myLabelStatus").Text);
                     Assert.True(Find(form, "myButtonClearDB").Enabled);
                 }
+                factory = (ISessionFactory)typeof(FormDemo)
+                    .GetField("mySessionFactory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             }
+
+            // Closing the window closes the session and the factory
+            Assert.True(factory.IsClosed);
         }
 
         [Fact]
