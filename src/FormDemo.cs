@@ -194,8 +194,7 @@ namespace NHibernateBasics
         {
             StringBuilder buffer = new StringBuilder();
 
-            // Two matches the two sample employees created in Configure.
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < myInitialObjects.Length; i++)
             {
                 buffer.AppendLine("Comparing Class Object " +
                             myInitialObjects[i].Name +
